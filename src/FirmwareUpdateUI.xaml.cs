@@ -50,13 +50,12 @@ namespace FirmwareUpdaterTcp
             UpdateAdminPassword = false;
             InitializeComponent();
 
+            _status = new UploadStatus();
             DataContext = this;
 
             // Hidden rather than Collapsed, so the layout keeps the space reserved; Start makes
             // the area visible only after all its checks pass.
             spUploadProgress.Visibility = Visibility.Hidden;
-
-            _status = new UploadStatus();
 
             try
             {
