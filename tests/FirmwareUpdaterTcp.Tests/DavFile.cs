@@ -13,13 +13,9 @@ namespace FirmwareUpdaterTcp.Tests
     {
         public const int ImageLength = 0x10000 - 0x6C00;
 
-        public static byte[] Image()
+        public static string Write(double version)
         {
-            return Enumerable.Range(0, ImageLength).Select(i => (byte)(i * 7 + 3)).ToArray();
-        }
-
-        public static string Write(double version, byte[] image)
-        {
+            var image = Enumerable.Range(0, ImageLength).Select(i => (byte)(i * 7 + 3)).ToArray();
             var crc = new Crc16Ccitt(InitialCrcValue.NonZero1).ComputeChecksum(image.Take(ImageLength - 2).ToArray());
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dav");
             using (var writer = new BinaryWriter(File.Create(path)))

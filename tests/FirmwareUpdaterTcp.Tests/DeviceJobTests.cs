@@ -88,7 +88,7 @@ namespace FirmwareUpdaterTcp.Tests
                 var status = new UploadStatus();
                 var lines = Lines(status);
                 var uploader = new HtmlFileUploader();
-                uploader.UploadFile(new List<string> { "127.0.0.1" }, port, DavFile.Write(2.3, DavFile.Image()), "secret", status, setAdminPassword, "newpw");
+                uploader.UploadFile(new List<string> { "127.0.0.1" }, port, DavFile.Write(2.3), "secret", status, setAdminPassword, "newpw");
 
                 WaitFor(lines, "Device up: Firmware V2.3 loaded.");
                 if (setAdminPassword)
@@ -106,7 +106,7 @@ namespace FirmwareUpdaterTcp.Tests
             {
                 var status = new UploadStatus();
                 var lines = Lines(status);
-                new HtmlFileUploader().UploadFile(new List<string> { "127.0.0.1" }, port, DavFile.Write(2.3, DavFile.Image()), "wrong", status, false, null);
+                new HtmlFileUploader().UploadFile(new List<string> { "127.0.0.1" }, port, DavFile.Write(2.3), "wrong", status, false, null);
                 WaitFor(lines, "Error 127.0.0.1: Device login failed. The password is wrong");
             });
         }

@@ -19,7 +19,7 @@ namespace FirmwareUpdaterTcp.Tests
         [Fact]
         public void GoodFileMatchesItsCrcAndGivesItsVersion()
         {
-            var info = new FirmwareFileReader().GetFirmwareInformations(DavFile.Write(2.3, DavFile.Image()));
+            var info = new FirmwareFileReader().GetFirmwareInformations(DavFile.Write(2.3));
             Assert.Equal(info.CRC, info.CalculatedCRC);
             Assert.Equal(2.3, info.Version, 3);
         }
@@ -29,7 +29,7 @@ namespace FirmwareUpdaterTcp.Tests
         [InlineData(DavFile.ImageLength - 1, true)] // the reset vector
         public void ChangedImageByteIsAMismatchUnlessItIsTheResetVector(int imageOffset, bool crcMatches)
         {
-            var path = DavFile.Write(2.3, DavFile.Image());
+            var path = DavFile.Write(2.3);
             var bytes = File.ReadAllBytes(path);
             bytes[6 + imageOffset]++;
             File.WriteAllBytes(path, bytes);
