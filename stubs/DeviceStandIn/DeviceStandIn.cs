@@ -121,7 +121,7 @@ namespace DeviceStandIn
         private class Device
         {
             public string Type, Name, Version, Password;
-            private int state = 1, expectedFragment;
+            private int state = 1, expectedFragment, nextFragment;
             private readonly SortedDictionary<int, byte[]> fragments = new SortedDictionary<int, byte[]>();
 
             private bool NewFormat
@@ -151,7 +151,7 @@ namespace DeviceStandIn
 
             public string About()
             {
-                var stateLine = NewFormat ? state + " " + expectedFragment : state.ToString();
+                var stateLine = NewFormat ? state + " " + nextFragment : state.ToString();
                 return Type + "\n" + Version + "\n" + Name + "\n" + stateLine + "\n";
             }
 
@@ -167,7 +167,7 @@ namespace DeviceStandIn
                     if (image.Length >= 4)
                         Version = (BitConverter.ToUInt16(image, 2) / 10.0).ToString(CultureInfo.InvariantCulture);
                     fragments.Clear();
-                    expectedFragment = 0;
+                    expectedFragment = nextFragment = 0;
                     return About();
                 }
 
@@ -176,15 +176,18 @@ namespace DeviceStandIn
                 if (NewFormat && BitConverter.ToUInt16(body, body.Length - 2) != (ushort)data.Sum(b => b))
                 {
                     state = 3; // Upload_CRC_Error_Retry
-                    expectedFragment = number;
+                    nextFragment = number;
                 }
                 else if (number > expectedFragment)
+                {
                     state = 4; // Upload_Missing_Fragment
+                    nextFragment = expectedFragment;
+                }
                 else
                 {
                     state = 1; // Upload_Ok
                     fragments[number] = data;
-                    expectedFragment = number + 1;
+                    expectedFragment = nextFragment = number + 1;
                 }
                 return About();
             }
