@@ -14,7 +14,7 @@ namespace FirmwareUpdaterTcp
         {
             var firmwareFileInfo = new FirmwareFileInfo();
             var resetVector = new List<byte>();
-            using (var binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open)))
+            using (var binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 firmwareFileInfo.CRC = binaryReader.ReadUInt16();
                 var bufferString = binaryReader.ReadUInt16();

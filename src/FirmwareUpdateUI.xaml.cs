@@ -85,6 +85,8 @@ namespace FirmwareUpdaterTcp
             set
             {
                 address = value;
+                // A device read from another address is not the target any more.
+                DeviceInfo = null;
                 EnableDisableCheckButton();
                 OnPropertyChanged("Address");
             }
@@ -138,8 +140,8 @@ namespace FirmwareUpdaterTcp
         public string FirmwarePath { get; set; }
 
         /// <summary>
-        /// Null until Check or Start has read a device; Start then reuses it as the type for every
-        /// address in a range.
+        /// Null until Check or Start has read a device, and again once Address changes; Start then
+        /// reuses it as the type for every address in a range.
         /// </summary>
         public DeviceInformations DeviceInfo { get; set; }
         /// <summary>
@@ -247,7 +249,16 @@ namespace FirmwareUpdaterTcp
             if (openFileDialog.ShowDialog() == true)
             {
                 FirmwarePath = openFileDialog.FileName;
-                CheckFirmware();
+                try
+                {
+                    CheckFirmware();
+                }
+                catch (Exception exception)
+                {
+                    // An unreadable file is treated like one with a wrong checksum.
+                    FirmwareFileInfo = null;
+                    System.Windows.MessageBox.Show(exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
             }
         }
 
@@ -369,7 +380,7 @@ namespace FirmwareUpdaterTcp
                     addresses.Add(addressString);
                 }
             }
-            catch (Exception)
+            catch (FormatException)
             {
                 throw new Exception("Address format wrong");
             }

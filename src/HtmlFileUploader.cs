@@ -69,7 +69,7 @@ namespace FirmwareUpdaterTcp
                 status.Status.Add("Upload started for " + address);
                 try
                 {
-                    using (var binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open)))
+                    using (var binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     {
                         fileData = new byte[binaryReader.BaseStream.Length];
                         binaryReader.Read(fileData, 0, fileData.Length);
@@ -208,6 +208,8 @@ namespace FirmwareUpdaterTcp
                             continue;
                         }
                     }
+                    if (!cancelationTokenSource.IsCancellationRequested)
+                        throw new Exception("Device not up again after reboot");
                 }
                 catch (Exception ex)
                 {
@@ -216,10 +218,17 @@ namespace FirmwareUpdaterTcp
             }
             if (setAdminPassword)
             {
-                unixTimeStampString = GetUnixTimeString(adresses.First(), port);
-                if (unixTimeStampString == null)
-                    throw new Exception("Unable to connect to device");
-                SetNewAdminPasswordTask(adresses, port, adminPassword, unixTimeStampString, newAdminPassword, status);
+                try
+                {
+                    unixTimeStampString = GetUnixTimeString(adresses.First(), port);
+                    if (unixTimeStampString == null)
+                        throw new Exception("Unable to connect to device");
+                    SetNewAdminPasswordTask(adresses, port, adminPassword, unixTimeStampString, newAdminPassword, status);
+                }
+                catch (Exception ex)
+                {
+                    status.Status.Add("Error " + adresses.First() + ": " + ex.Message);
+                }
             }
         }
 
@@ -397,7 +406,7 @@ namespace FirmwareUpdaterTcp
             string postString = string.Empty;
 
             foreach(var nameValue in postValues)
-                postString += nameValue.Key + "=" + nameValue.Value + "&";
+                postString += nameValue.Key + "=" + WebUtility.UrlEncode(nameValue.Value) + "&";
 
             var byteArray = Encoding.UTF8.GetBytes(postString);
             request.ContentLength = byteArray.Length;

@@ -39,7 +39,7 @@ namespace FirmwareUpdaterTcp
         /// Through ref, appends a handler to the caller's own delegate variable, so progress events
         /// raised through that variable set Progress.
         /// </summary>
-        public UploadStatus(ref ProgressChangedEventHandler progressChangedEvent) 
+        public UploadStatus(ref ProgressChangedEventHandler progressChangedEvent) : this()
         {
             progressChangedEvent += (s, e) => this.Progress = e.ProgressPercentage;
         }

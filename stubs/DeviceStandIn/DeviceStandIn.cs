@@ -101,7 +101,7 @@ namespace DeviceStandIn
                     answer = device.About();
                 else if (path == "/datetime.shtml" && request.HttpMethod == "POST")
                 {
-                    var form = Encoding.UTF8.GetString(body).Split('&').Select(field => field.Split('=')).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => Uri.UnescapeDataString(pair[1]));
+                    var form = Encoding.UTF8.GetString(body).Split('&').Select(field => field.Split('=')).Where(pair => pair.Length == 2).ToDictionary(pair => pair[0], pair => WebUtility.UrlDecode(pair[1]));
                     device.Password = form["AdPw"];
                     answer = "<html><body>Saved</body></html>\n";
                 }

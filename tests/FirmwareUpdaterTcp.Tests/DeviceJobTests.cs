@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -104,7 +105,8 @@ namespace FirmwareUpdaterTcp.Tests
         {
             WithDevice("EMU TCP IP", "2.1", port =>
             {
-                var status = new UploadStatus();
+                ProgressChangedEventHandler progressChanged = null;
+                var status = new UploadStatus(ref progressChanged);
                 var lines = Lines(status);
                 new HtmlFileUploader().UploadFile(new List<string> { "127.0.0.1" }, port, DavFile.Write(2.3), "wrong", status, false, null);
                 WaitFor(lines, "Error 127.0.0.1: Device login failed. The password is wrong");
@@ -119,13 +121,13 @@ namespace FirmwareUpdaterTcp.Tests
                 var status = new UploadStatus();
                 var lines = Lines(status);
                 var uploader = new HtmlFileUploader();
-                uploader.SetNewAdminPassword(new List<string> { "127.0.0.2", "127.0.0.3" }, port, "secret", "newpw", status);
+                uploader.SetNewAdminPassword(new List<string> { "127.0.0.2", "127.0.0.3" }, port, "secret", "new&pw+1", status);
 
                 WaitFor(lines, "OK 127.0.0.2 : Password set");
                 WaitFor(lines, "OK 127.0.0.3 : Password set");
                 foreach (var address in new[] { "127.0.0.2", "127.0.0.3" })
                 {
-                    Assert.Equal("Logger1", uploader.GetDeviceInformations(address, port, "newpw").Name);
+                    Assert.Equal("Logger1", uploader.GetDeviceInformations(address, port, "new&pw+1").Name);
                     Assert.Throws<Exception>(() => uploader.GetDeviceInformations(address, port, "secret"));
                 }
             });

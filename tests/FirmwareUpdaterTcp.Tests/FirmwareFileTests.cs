@@ -17,11 +17,15 @@ namespace FirmwareUpdaterTcp.Tests
         }
 
         [Fact]
-        public void GoodFileMatchesItsCrcAndGivesItsVersion()
+        public void GoodFileMatchesItsCrcAndGivesItsVersionWhileAnotherProgramReadsIt()
         {
-            var info = new FirmwareFileReader().GetFirmwareInformations(DavFile.Write(2.3));
-            Assert.Equal(info.CRC, info.CalculatedCRC);
-            Assert.Equal(2.3, info.Version, 3);
+            var path = DavFile.Write(2.3);
+            using (File.OpenRead(path))
+            {
+                var info = new FirmwareFileReader().GetFirmwareInformations(path);
+                Assert.Equal(info.CRC, info.CalculatedCRC);
+                Assert.Equal(2.3, info.Version, 3);
+            }
         }
 
         [Theory]
