@@ -37,8 +37,8 @@ namespace FirmwareUpdaterTcp
                 throw new Exception("Unable to connect to device");
 
             status.Status.Clear();
-            var setadminpw = new Task(() => SetNewAdminPasswordTask(adresses, port, adminPassword, unixTimeStampString, newAdminPassword, status));
-            setadminpw.Start();
+            var setAdminPasswordTask = new Task(() => SetNewAdminPasswordTask(adresses, port, adminPassword, unixTimeStampString, newAdminPassword, status));
+            setAdminPasswordTask.Start();
         }
 
         private void SetNewAdminPasswordTask(List<string> adresses, int port, string adminPassword, string unixTimeStampString, string newAdminPassword, UploadStatus status)
@@ -75,15 +75,15 @@ namespace FirmwareUpdaterTcp
                         binaryReader.Read(fileData, 0, fileData.Length);
                     }
 
-                    var fragmentCount = 0;
-                    var sizePerFragment = fileData.Length / 500;
+                    var fragmentNumber = 0;
+                    var fragmentCount = fileData.Length / 500;
                     if (fileData.Length % 500 != 0)
-                        sizePerFragment++;
+                        fragmentCount++;
 
                     deviceInfos = GetDeviceInformations(address, port, adminPassword);
-                    while (fragmentCount < sizePerFragment)
+                    while (fragmentNumber < fragmentCount)
                     {
-                        var filePos = fragmentCount * 500;
+                        var filePos = fragmentNumber * 500;
                         var fragmentLength = fileData.Length - filePos;
                         if (fragmentLength > 500)
                             fragmentLength = 500;
@@ -107,17 +107,17 @@ namespace FirmwareUpdaterTcp
                         var buffer = new byte[fragmentLength + 4];
                         buffer[0] = 0x0D;
                         buffer[1] = 0x0A;
-                        buffer[2] = (byte)((fragmentCount) >> 8);
-                        buffer[3] = (byte)((fragmentCount) & 0xFF);
+                        buffer[2] = (byte)(fragmentNumber >> 8);
+                        buffer[3] = (byte)(fragmentNumber & 0xFF);
                         Buffer.BlockCopy(fileData, filePos, buffer, 4, fragmentLength);
 
                         if (deviceInfos.FirmwareVersion > 2.0)
                         {
-                            UInt16 addition = 0;
+                            UInt16 fragmentSum = 0;
                             foreach (var c in fileData.Skip(filePos).Take(fragmentLength).ToArray())
-                                addition += c;
-                            var additionBytes = BitConverter.GetBytes(addition);           
-                            buffer = buffer.Concat(additionBytes).ToArray();
+                                fragmentSum += c;
+                            var fragmentSumBytes = BitConverter.GetBytes(fragmentSum);           
+                            buffer = buffer.Concat(fragmentSumBytes).ToArray();
                         }
 
                         using (var stream = request.GetRequestStream())
@@ -138,7 +138,7 @@ namespace FirmwareUpdaterTcp
                                     status.Progress = 0;
                                     return;
                                 case FirmwareUploadState.Upload_Ok:
-                                    status.Progress = (fragmentCount * 100) / sizePerFragment;
+                                    status.Progress = (fragmentNumber * 100) / fragmentCount;
                                     break;
                                 case FirmwareUploadState.Upload_CRC_Error_Retry:
                                     //current fragement will be resend by the webclient
@@ -148,9 +148,9 @@ namespace FirmwareUpdaterTcp
                             }
 
                             if (deviceInfos.NextFragmentNumber != 0)
-                                fragmentCount = deviceInfos.NextFragmentNumber;
+                                fragmentNumber = deviceInfos.NextFragmentNumber;
                             else
-                                fragmentCount++;
+                                fragmentNumber++;
                         }
                         catch
                         {
@@ -160,15 +160,15 @@ namespace FirmwareUpdaterTcp
 
                     status.Status.Add("Upload finish");
                     status.Status.Add("Rebooting device...");
-                    var request2 = (HttpWebRequest)WebRequest.Create("http://" + address + ":" + port.ToString() + "/about.shtml");
-                    request2.Method = "POST";
-                    request2.ContentType = "multipart/form-data";
-                    request2.ContentLength = 4;
+                    var rebootRequest = (HttpWebRequest)WebRequest.Create("http://" + address + ":" + port.ToString() + "/about.shtml");
+                    rebootRequest.Method = "POST";
+                    rebootRequest.ContentType = "multipart/form-data";
+                    rebootRequest.ContentLength = 4;
 
                     if (deviceInfos.Type == "MBUS_Logger")
-                        request2.Headers["Cookie"] = SecurityHandler.GenerateMBusCookiePasswordString(adminPassword, unixTimeStampString);
+                        rebootRequest.Headers["Cookie"] = SecurityHandler.GenerateMBusCookiePasswordString(adminPassword, unixTimeStampString);
                     else
-                        request2.Headers["Cookie"] = SecurityHandler.GenerateCookiePasswordString(adminPassword, unixTimeStampString);
+                        rebootRequest.Headers["Cookie"] = SecurityHandler.GenerateCookiePasswordString(adminPassword, unixTimeStampString);
 
 
                     var rebootBuffer = new byte[4];
@@ -177,7 +177,7 @@ namespace FirmwareUpdaterTcp
                     rebootBuffer[2] = 0xDD; //programming
                     rebootBuffer[3] = 0xDD; //programming
 
-                    using (var stream = request2.GetRequestStream())
+                    using (var stream = rebootRequest.GetRequestStream())
                     {
                         stream.Write(rebootBuffer, 0, rebootBuffer.Length);
                     }
@@ -304,9 +304,9 @@ namespace FirmwareUpdaterTcp
 
                 deviceInfos.Type = type;
 
-                var floatString = reader.ReadLine();
-                floatString = floatString.Replace(",", ".");
-                deviceInfos.FirmwareVersion = float.Parse(floatString, System.Globalization.CultureInfo.InvariantCulture);
+                var versionString = reader.ReadLine();
+                versionString = versionString.Replace(",", ".");
+                deviceInfos.FirmwareVersion = float.Parse(versionString, System.Globalization.CultureInfo.InvariantCulture);
 
                 deviceInfos.Name = reader.ReadLine();
 
