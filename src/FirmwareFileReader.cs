@@ -13,12 +13,11 @@ namespace FirmwareUpdaterTcp
         public FirmwareFileInfo GetFirmwareInformations(string filePath)
         {
             var firmwareFileInfo = new FirmwareFileInfo();
-            var resetVector = new List<byte>();
             using (var binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 firmwareFileInfo.CRC = binaryReader.ReadUInt16();
-                var bufferString = binaryReader.ReadUInt16();
-                firmwareFileInfo.Version = bufferString/ 10.0;
+                var version = binaryReader.ReadUInt16();
+                firmwareFileInfo.Version = version / 10.0;
                 var length = binaryReader.ReadUInt16();
 
                 var firmwareData = new List<byte>();
