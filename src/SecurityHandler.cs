@@ -73,8 +73,8 @@ namespace FirmwareUpdaterTcp
             var cryptoTransformSHA1 = new SHA1CryptoServiceProvider();
             string hash = null;
             string hashPart = null;
-            var Key = Encoding.ASCII.GetBytes(text);
-            foreach (var b in cryptoTransformSHA1.ComputeHash(Key))
+            var textBytes = Encoding.ASCII.GetBytes(text);
+            foreach (var b in cryptoTransformSHA1.ComputeHash(textBytes))
             {
                 hashPart = System.Convert.ToString(b, 16);
                 if (hashPart.Length == 1) hashPart = "0" + hashPart;
