@@ -193,11 +193,9 @@ namespace FirmwareUpdaterTcp
         /// returns false only if the user picks No; any other type always passes. For example, type
         /// MBUS_Logger with path C:\fw\S0Logger.dav triggers the warning.
         /// </summary>
-        private bool CheckFrimwareFileName(DeviceInformations deviceInformations)
+        private bool CheckFirmwareFileName(DeviceInformations deviceInformations)
         {
-            string firmwarePath = FirmwarePath;
-
-            if (deviceInformations.Type == "EMU TCP IP" && !firmwarePath.Contains("IP_Modul"))
+            if (deviceInformations.Type == "EMU TCP IP" && !FirmwarePath.Contains("IP_Modul"))
             {
                 var result = System.Windows.MessageBox.Show(
                     "Firmware file name does not match to the target device. Are you sure that the firmware file is correct?",
@@ -205,7 +203,7 @@ namespace FirmwareUpdaterTcp
                 if (result == MessageBoxResult.No)
                     return false;
             }
-            if (deviceInformations.Type == "MBUS_Logger" && !firmwarePath.Contains("MBusLogger"))
+            if (deviceInformations.Type == "MBUS_Logger" && !FirmwarePath.Contains("MBusLogger"))
             {
                 var result = System.Windows.MessageBox.Show(
                     "Firmware file name does not match to the target device. Are you sure that the firmware file is correct?",
@@ -213,7 +211,7 @@ namespace FirmwareUpdaterTcp
                 if (result == MessageBoxResult.No)
                     return false;
             }
-            if (deviceInformations.Type == "S0_Logger" && !firmwarePath.Contains("S0Logger"))
+            if (deviceInformations.Type == "S0_Logger" && !FirmwarePath.Contains("S0Logger"))
             {
                 var result = System.Windows.MessageBox.Show(
                     "Firmware file name does not match to the target device. Are you sure that the firmware file is correct?",
@@ -309,7 +307,7 @@ namespace FirmwareUpdaterTcp
                         return;
                 }
 
-                if (!CheckFrimwareFileName(DeviceInfo)) 
+                if (!CheckFirmwareFileName(DeviceInfo)) 
                     return;
 
                 spUploadProgress.Visibility = Visibility.Visible;
